@@ -1,0 +1,56 @@
+using System;
+using UnityEngine;
+
+namespace FBC.Core
+{
+    /// <summary>
+    /// Receives string results and forwards them to FBCross.CurrentInstance, which throws if Init
+    /// has not run.
+    /// </summary>
+    public class FBCrossHelper : MonoBehaviour
+    {
+        static FBCrossHelper instance;
+
+        void Awake()
+        {
+            // The first helper survives scene loads; any later copy destroys itself, so only one
+            // forwards results.
+            if (instance == null)
+            {
+                DontDestroyOnLoad(gameObject);
+                instance = this;
+            }
+            else
+            {
+                Destroy(gameObject);
+            }
+        }
+
+        internal void CallResponseComplete(string result)
+        {
+            // Expected form is status|key|text, e.g. "1|4|done" passes 1, "done", "4". Text
+            // containing '|' splits into more parts and is reported as an error.
+            string[] r = result.Split('|');
+            if (r.Length != 3)
+            {
+                FBCross.CurrentInstance.CallResponseComplete(FBCrossResult.RequestCompleteStatus.Error, "Call Back Function Error", string.Empty);
+                return;
+            }
+
+            FBCross.CurrentInstance.CallResponseComplete(Convert.ToInt16(r[0]), r[2], r[1]);
+        }
+
+        internal void CallResponseLoginComplete(string result)
+        {
+            string[] r = result.Split('|');
+            if (r.Length != 3)
+            {
+                // Status 0 makes the login handler clear the stored session.
+                FBCross.CurrentInstance.CallResponseLoginComplete(0, "Call Back Function Error", string.Empty);
+                return;
+            }
+
+            FBCross.CurrentInstance.CallResponseLoginComplete(Convert.ToInt16(r[0]), r[2], r[1]);
+        }
+    }
+}
