@@ -133,6 +133,7 @@ namespace FBC.Core
                 instance.facebookAppId = facebookAppId;
                 instance.redirectUri = redirectUrl;
                 instance.actionManager = new ActionManager();
+                new GameObject(helperGameObjectName).AddComponent<FBCrossHelper>();
 
                 if (isLoadExistingSession)
                 {
@@ -142,6 +143,7 @@ namespace FBC.Core
                     if (instance.facebookAppId != facebookAppId)
                     {
                         instance.LogOut();
+                        instance.facebookAppId = facebookAppId;
                     }
                 }
                 else

@@ -1,0 +1,87 @@
+using System;
+using FBC.Core;
+using UnityEngine;
+using Xunit;
+
+namespace FBC.Tests
+{
+    [CollectionDefinition("FBCross")]
+    public class FBCrossCollection { }
+
+    /// <summary>
+    /// FBCross, PlayerPrefs and the helper are static: each test starts with no instance and no
+    /// saved session.
+    /// </summary>
+    [Collection("FBCross")]
+    public abstract class FBCrossTest : IDisposable
+    {
+        protected const string AppId = "1234";
+        protected const string RedirectUrl = "http://localhost/fbcross";
+        protected const string SessionKey = "FB_LoginInfo";
+
+        protected FBCrossTest()
+        {
+            FBCross.Dispose();
+            PlayerPrefs.DeleteKey(SessionKey);
+        }
+
+        public void Dispose()
+        {
+            FBCross.Dispose();
+        }
+    }
+
+    public class SessionTests : FBCrossTest
+    {
+        [Fact]
+        public void InitRestoresDropsAndClearsTheSavedSession()
+        {
+            DateTime expiry = new DateTime(2030, 1, 2, 3, 4, 5);
+            string saved = AppId + "|token1|" + expiry;
+
+            PlayerPrefs.SetString(SessionKey, saved);
+            FBCross client = FBCross.Init(AppId, RedirectUrl);
+            Assert.True(client.IsLoggedIn);
+            Assert.Equal("token1", client.AccessToken);
+            Assert.Equal(expiry, client.ExpiresIn);
+            Assert.Same(client, FBCross.Init("other", RedirectUrl));
+
+            client.LogOut();
+            Assert.False(client.IsLoggedIn);
+            Assert.Equal(string.Empty, PlayerPrefs.GetString(SessionKey));
+
+            FBCross.Dispose();
+            PlayerPrefs.SetString(SessionKey, saved);
+            Assert.False(FBCross.Init("other", RedirectUrl).IsLoggedIn);
+            Assert.Equal(string.Empty, PlayerPrefs.GetString(SessionKey));
+
+            FBCross.Dispose();
+            PlayerPrefs.SetString(SessionKey, saved);
+            Assert.False(FBCross.Init(AppId, RedirectUrl, false).IsLoggedIn);
+            Assert.Equal(string.Empty, PlayerPrefs.GetString(SessionKey));
+        }
+
+        [Fact]
+        public void RequestWhileLoggedOutAnswersErrorAtOnce()
+        {
+            FBCrossResult answer = null;
+            FBCross.Init(AppId, RedirectUrl).GetMyFacebookInfo(r => answer = r);
+
+            Assert.Equal(FBCrossResult.RequestCompleteStatus.Error, answer.RequestStatus);
+            Assert.Equal("First use LogIn() function", answer.error);
+        }
+
+        [Fact]
+        public void MalformedLoginMessageThroughTheHelperClearsTheSession()
+        {
+            PlayerPrefs.SetString(SessionKey, AppId + "|token1|" + DateTime.Now);
+            FBCross client = FBCross.Init(AppId, RedirectUrl);
+            Assert.True(client.IsLoggedIn);
+
+            GameObject.Find(FBCross.helperGameObjectName).SendMessage(FBCross.helperLoginCallBackFunction, "not a message");
+
+            Assert.False(client.IsLoggedIn);
+            Assert.Equal(string.Empty, PlayerPrefs.GetString(SessionKey));
+        }
+    }
+}
