@@ -212,6 +212,8 @@ namespace FBC.Core
                 CallResponseComplete(FBCrossResult.RequestCompleteStatus.Error, "First use LogIn() function", actionStr);
                 return;
             }
+
+            FBCrossNative.RequestPost(url, byteData, timeOut, helperGameObjectName, helperCallBackFunction, actionStr);
         }
 
         void RequestGetCross(string url, Action<FBCrossResult> callBackAction, int timeOut)
@@ -223,6 +225,8 @@ namespace FBC.Core
                 CallResponseComplete(FBCrossResult.RequestCompleteStatus.Error, "First use LogIn() function", actionStr);
                 return;
             }
+
+            FBCrossNative.RequestGet(url, timeOut, helperGameObjectName, helperCallBackFunction, actionStr);
         }
 
         void Dialog(string method = "", Dictionary<string, object> param = null, string callBackActionStr = "")
@@ -249,9 +253,10 @@ namespace FBC.Core
                 throw new NullReferenceException("Permissions can not NULL or Empty");
             }
 
-            actionManager.PushAction(callBackAction);
+            string actionStr = actionManager.PushAction(callBackAction);
             // Stays true until CallResponseLoginComplete clears it.
             isLoginProcessActive = true;
+            FBCrossNative.ShowDialog(GetFacebookLoginUrl(permissions), helperGameObjectName, helperLoginCallBackFunction, actionStr);
         }
 
         public void Dialog(string method = "", Dictionary<string, object> param = null, Action<FBCrossResult> callBackAction = null)

@@ -1,12 +1,31 @@
 using System;
 using FBC.Core;
+using FBC.StandIn;
 using UnityEngine;
 using Xunit;
 
 namespace FBC.Tests
 {
     [CollectionDefinition("FBCross")]
-    public class FBCrossCollection { }
+    public class FBCrossCollection : ICollectionFixture<FacebookFixture> { }
+
+    /// <summary>
+    /// The Facebook stand-in, started once for the collection, with the plugin pointed at it.
+    /// </summary>
+    public class FacebookFixture : IDisposable
+    {
+        readonly FacebookStandIn facebook = new FacebookStandIn();
+
+        public FacebookFixture()
+        {
+            Environment.SetEnvironmentVariable("FBCROSS_FACEBOOK_URL", facebook.Start());
+        }
+
+        public void Dispose()
+        {
+            facebook.Stop();
+        }
+    }
 
     /// <summary>
     /// FBCross, PlayerPrefs and the helper are static: each test starts with no instance and no
@@ -28,6 +47,18 @@ namespace FBC.Tests
         public void Dispose()
         {
             FBCross.Dispose();
+        }
+
+        /// <summary>
+        /// Init, then LogIn with these permissions; the plugin answers before LogIn returns.
+        /// </summary>
+        protected static FBCross LoggedIn(params string[] permissions)
+        {
+            FBCross client = FBCross.Init(AppId, RedirectUrl);
+            FBCrossResult login = null;
+            client.LogIn(permissions, r => login = r);
+            Assert.Equal(FBCrossResult.RequestCompleteStatus.Success, login.RequestStatus);
+            return client;
         }
     }
 
