@@ -15,6 +15,7 @@ namespace FBC.Core
         public const string helperGameObjectName = "FacebookCrossHelper";
         public const string helperCallBackFunction = "CallResponseComplete";
         public const string helperLoginCallBackFunction = "CallResponseLoginComplete";
+        public const string helperDialogCallBackFunction = "CallDialogResponseComplete";
 
         const string facebookApiUrl = "https://graph.facebook.com/";
         const string facebookMobileDialogUrl = "https://m.facebook.com";
@@ -231,6 +232,7 @@ namespace FBC.Core
 
         void Dialog(string method = "", Dictionary<string, object> param = null, string callBackActionStr = "")
         {
+            FBCrossNative.ShowDialog(CombineFunctionAndParams(FacebookDialogUrl, method, param), helperGameObjectName, helperDialogCallBackFunction, callBackActionStr);
         }
 
         /// <summary>

@@ -52,5 +52,17 @@ namespace FBC.Core
 
             FBCross.CurrentInstance.CallResponseLoginComplete(Convert.ToInt16(r[0]), r[2], r[1]);
         }
+
+        internal void CallDialogResponseComplete(string result)
+        {
+            string[] r = result.Split('|');
+            if (r.Length != 3)
+            {
+                FBCross.CurrentInstance.CallDialogResponseComplete(0, "Call Back Function Error", string.Empty);
+                return;
+            }
+
+            FBCross.CurrentInstance.CallDialogResponseComplete(Convert.ToInt16(r[0]), r[2], r[1]);
+        }
     }
 }
