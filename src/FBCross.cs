@@ -1,6 +1,7 @@
 using FBC.MiniJSON;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
@@ -500,16 +501,16 @@ namespace FBC.Core
             {
                 facebookAppId = loginData[0];
                 accessToken = loginData[1];
-                // Parse and the ToString in SaveLogInInfo both use the current culture. The saved
-                // text reads back reliably only under a compatible culture.
-                expiresIn = DateTime.Parse(loginData[2]);
+                // Parse and the ToString in SaveLogInInfo both use the invariant culture, so the
+                // saved text reads back whatever the device's culture is now.
+                expiresIn = DateTime.Parse(loginData[2], CultureInfo.InvariantCulture);
             }
         }
 
         void SaveLogInInfo()
         {
             // A '|' inside any field would break the three-part split on load.
-            string saveStr = string.Format("{0}|{1}|{2}", facebookAppId, accessToken, expiresIn.ToString());
+            string saveStr = string.Format("{0}|{1}|{2}", facebookAppId, accessToken, expiresIn.ToString(CultureInfo.InvariantCulture));
             PlayerPrefs.SetString(facebookPlayerPrefsDataKey, saveStr);
             // Written to disk now, not only when the application quits.
             PlayerPrefs.Save();
@@ -535,15 +536,15 @@ namespace FBC.Core
         }
 
         /// <summary>
-        /// Values are joined without escaping, e.g. {a:"1",b:"x y"} gives "a=1&amp;b=x y". A
-        /// '&amp;' inside a value splits it into separate parameters.
+        /// Values are escaped, e.g. {a:"1",b:"x &amp; y"} gives "a=1&amp;b=x%20%26%20y", so a
+        /// '&amp;' or '#' inside a value stays part of it. A null value is sent empty.
         /// </summary>
         string BuildParams(Dictionary<string, object> parametres)
         {
             string s = string.Empty;
             foreach (KeyValuePair<string, object> i in parametres)
             {
-                s += string.Format("{0}={1}&", i.Key, i.Value);
+                s += string.Format("{0}={1}&", i.Key, Uri.EscapeDataString(Convert.ToString(i.Value)));
             }
             s = s.TrimEnd('&');
 
@@ -719,7 +720,8 @@ namespace FBC.Core
         /// <summary>
         /// Checks the permission first. If it is missing, logs in asking for it alone and checks
         /// again. The outcome is reported under the key pushed here: "Permission granted before",
-        /// the login text, or "Permission not granted".
+        /// the login text, "Permission not granted", or "Permission check failed" when a check
+        /// gets no answer.
         /// </summary>
         public void GetNewPermissionIfNotExist(string permission, Action<FBCrossResult> callAction = null)
         {
@@ -733,7 +735,11 @@ namespace FBC.Core
 
             IsPermissionsGranted(new string[] { permission }, (result) =>
             {
-                if (!result[permission])
+                if (result == null)
+                {
+                    this.CallResponseComplete(FBCrossResult.RequestCompleteStatus.Error, "Permission check failed", callBackActionStr);
+                }
+                else if (!result[permission])
                 {
                     this.LogIn(new string[] { permission }, (fbCrossResult) =>
                     {
@@ -741,7 +747,11 @@ namespace FBC.Core
                         {
                             IsPermissionsGranted(new string[] { permission }, (loginResultPermissions) =>
                             {
-                                if (loginResultPermissions[permission])
+                                if (loginResultPermissions == null)
+                                {
+                                    this.CallResponseComplete(FBCrossResult.RequestCompleteStatus.Error, "Permission check failed", callBackActionStr);
+                                }
+                                else if (loginResultPermissions[permission])
                                 {
                                     this.CallResponseComplete(FBCrossResult.RequestCompleteStatus.Success, fbCrossResult.Text, callBackActionStr);
                                 }
@@ -890,9 +900,7 @@ namespace FBC.Core
         public void GetMyFacebookFriendGamePlayerList(Action<FBCrossResult> callAction = null)
         {
             Dictionary<string, object> parameters = new Dictionary<string, object>();
-            // Spaces are already written as '+', which the Uri step leaves unchanged and
-            // form-style query parsing reads as spaces.
-            parameters["q"] = "select+uid,name,pic_square+from+user+where+uid+in+(select+uid2+from+friend+where+uid1=me())+and+is_app_user=1";
+            parameters["q"] = "select uid,name,pic_square from user where uid in (select uid2 from friend where uid1=me()) and is_app_user=1";
             RequestGet("fql", parameters, callAction);
         }
 

@@ -28,9 +28,9 @@ namespace FBC.Core
 
         internal void CallResponseComplete(string result)
         {
-            // Expected form is status|key|text, e.g. "1|4|done" passes 1, "done", "4". Text
-            // containing '|' splits into more parts and is reported as an error.
-            string[] r = result.Split('|');
+            // Expected form is status|key|text, e.g. "1|4|done" passes 1, "done", "4". Only the
+            // first two '|' split, so text containing '|' stays whole.
+            string[] r = result.Split(new char[] { '|' }, 3);
             if (r.Length != 3)
             {
                 FBCross.CurrentInstance.CallResponseComplete(FBCrossResult.RequestCompleteStatus.Error, "Call Back Function Error", string.Empty);
@@ -42,7 +42,7 @@ namespace FBC.Core
 
         internal void CallResponseLoginComplete(string result)
         {
-            string[] r = result.Split('|');
+            string[] r = result.Split(new char[] { '|' }, 3);
             if (r.Length != 3)
             {
                 // Status 0 makes the login handler clear the stored session.
@@ -55,7 +55,7 @@ namespace FBC.Core
 
         internal void CallDialogResponseComplete(string result)
         {
-            string[] r = result.Split('|');
+            string[] r = result.Split(new char[] { '|' }, 3);
             if (r.Length != 3)
             {
                 FBCross.CurrentInstance.CallDialogResponseComplete(0, "Call Back Function Error", string.Empty);

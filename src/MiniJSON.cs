@@ -13,7 +13,8 @@ namespace FBC.MiniJSON
     {
         public static object Deserialize(string json)
         {
-            return ToPlain(JToken.Parse(json));
+            // Date-like strings stay strings, as the JSON text has them.
+            return ToPlain(JsonConvert.DeserializeObject<JToken>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None }));
         }
 
         public static string Serialize(object obj)

@@ -51,12 +51,14 @@ namespace FBC.Tests
         public void GetNewPermissionIfNotExistLogsInOnlyForAMissingPermission()
         {
             FBCross client = LoggedIn("email");
-            FBCrossResult before = null, publish = null, post = null, declined = null;
+            FBCrossResult before = null, publish = null, post = null, declined = null, unanswered = null;
 
             client.GetNewPermissionIfNotExist("email", r => before = r);
             client.GetNewPermissionIfNotExist("publish_actions", r => publish = r);
             client.PostMessageOnMyWall("hello", callAction: r => post = r);
             client.GetNewPermissionIfNotExist("user_photos", r => declined = r);
+            client.AccessToken = "unknown";
+            client.GetNewPermissionIfNotExist("email", r => unanswered = r);
 
             Assert.Equal("Permission granted before", before.Text);
             Assert.Equal(FBCrossResult.RequestCompleteStatus.Success, publish.RequestStatus);
@@ -64,6 +66,7 @@ namespace FBC.Tests
             Assert.Equal(FBCrossResult.RequestCompleteStatus.Success, post.RequestStatus);
             Assert.Equal(FBCrossResult.RequestCompleteStatus.Error, declined.RequestStatus);
             Assert.Equal("Permission not granted", declined.error);
+            Assert.Equal("Permission check failed", unanswered.error);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using FBC.Core;
 using FBC.MiniJSON;
@@ -20,6 +21,7 @@ namespace FBC.Tests
         public void LogInSavesTheSessionForThisApp()
         {
             PlayerPrefs.SetString(SessionKey, "otherApp|oldToken|" + DateTime.Now);
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             FBCross client = FBCross.Init(AppId, RedirectUrl);
             FBCrossResult login = null;
             bool activeInCallback = false;
@@ -31,7 +33,7 @@ namespace FBC.Tests
             Assert.False(client.IsLoginProcessActive);
             Assert.True(client.IsLoggedIn);
             Assert.InRange(client.ExpiresIn, DateTime.Now.AddSeconds(3500), DateTime.Now.AddSeconds(3600));
-            Assert.Equal(AppId + "|" + client.AccessToken + "|" + client.ExpiresIn, PlayerPrefs.GetString(SessionKey));
+            Assert.Equal(AppId + "|" + client.AccessToken + "|" + client.ExpiresIn.ToString(CultureInfo.InvariantCulture), PlayerPrefs.GetString(SessionKey));
 
             Assert.Throws<NullReferenceException>(() => client.LogIn((string[])null));
             Assert.Throws<NullReferenceException>(() => client.LogIn(string.Empty));
@@ -52,6 +54,13 @@ namespace FBC.Tests
         }
 
         [Fact]
+        public void JsonKeepsDateStringsAsText()
+        {
+            Dictionary<string, object> post = (Dictionary<string, object>)Json.Deserialize("{\"created_time\":\"2014-01-02T03:04:05+0000\"}");
+            Assert.Equal("2014-01-02T03:04:05+0000", post["created_time"]);
+        }
+
+        [Fact]
         public void ProfilePhotoAnswersPngBytes()
         {
             FBCrossResult photo = null;
@@ -65,17 +74,20 @@ namespace FBC.Tests
         public void WallPostsNeedPublishActionsAndSomethingToPost()
         {
             FBCross client = LoggedIn("email");
-            FBCrossResult unauthorized = null, empty = null, photo = null;
+            FBCrossResult unauthorized = null, empty = null, photo = null, hashed = null;
 
             client.PostMessageOnMyWall("hello", callAction: r => unauthorized = r);
             client.PostMessageOnMyWall(null, callAction: r => empty = r);
             FBCross.Dispose();
-            LoggedIn("publish_actions").PostPhotoOnMyWall(new byte[] { 1, 2, 3 }, r => photo = r, "a photo");
+            FBCross publisher = LoggedIn("publish_actions");
+            publisher.PostPhotoOnMyWall(new byte[] { 1, 2, 3 }, r => photo = r, "a photo");
+            publisher.PostMessageOnMyWall("Game night #1 & more", callAction: r => hashed = r);
 
             Assert.Equal(FBCrossResult.RequestCompleteStatus.Error, unauthorized.RequestStatus);
             Assert.Contains("\"code\":200", unauthorized.error);
             Assert.Equal("All Params can not NULL", empty.error);
             Assert.True(Parse(photo).ContainsKey("post_id"));
+            Assert.True(Parse(hashed).ContainsKey("id"));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using FBC.Core;
 using FBC.StandIn;
 using UnityEngine;
@@ -68,7 +69,8 @@ namespace FBC.Tests
         public void InitRestoresDropsAndClearsTheSavedSession()
         {
             DateTime expiry = new DateTime(2030, 1, 2, 3, 4, 5);
-            string saved = AppId + "|token1|" + expiry;
+            string saved = AppId + "|token1|" + expiry.ToString(CultureInfo.InvariantCulture);
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 
             PlayerPrefs.SetString(SessionKey, saved);
             FBCross client = FBCross.Init(AppId, RedirectUrl);
@@ -103,13 +105,15 @@ namespace FBC.Tests
         }
 
         [Fact]
-        public void MalformedLoginMessageThroughTheHelperClearsTheSession()
+        public void LoginMessageThroughTheHelperKeepsItsTextWholeAndMalformedClearsTheSession()
         {
-            PlayerPrefs.SetString(SessionKey, AppId + "|token1|" + DateTime.Now);
             FBCross client = FBCross.Init(AppId, RedirectUrl);
-            Assert.True(client.IsLoggedIn);
+            GameObject helper = GameObject.Find(FBCross.helperGameObjectName);
 
-            GameObject.Find(FBCross.helperGameObjectName).SendMessage(FBCross.helperLoginCallBackFunction, "not a message");
+            helper.SendMessage(FBCross.helperLoginCallBackFunction, "1|0|" + RedirectUrl + "?#access_token=token1&expires_in=3600&state=level|2");
+            Assert.Equal("token1", client.AccessToken);
+
+            helper.SendMessage(FBCross.helperLoginCallBackFunction, "not a message");
 
             Assert.False(client.IsLoggedIn);
             Assert.Equal(string.Empty, PlayerPrefs.GetString(SessionKey));
