@@ -20,7 +20,7 @@ namespace FBC.Tests
         [Fact]
         public void LogInSavesTheSessionForThisApp()
         {
-            PlayerPrefs.SetString(SessionKey, "otherApp|oldToken|" + DateTime.Now);
+            PlayerPrefs.SetString(SessionKey, "otherApp|oldToken|" + DateTime.Now.ToString(CultureInfo.InvariantCulture));
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             FBCross client = FBCross.Init(AppId, RedirectUrl);
             FBCrossResult login = null;
