@@ -322,9 +322,8 @@ namespace FBC.Core
             }
 
             FBCrossResult r = new FBCrossResult();
-            FBCrossResult.RequestCompleteStatus rType = (FBCrossResult.RequestCompleteStatus)resultTypeInt;
 
-            switch (rType)
+            switch ((FBCrossResult.RequestCompleteStatus)resultTypeInt)
             {
                 case FBCrossResult.RequestCompleteStatus.Error:
                     if (isShowErrorOnLog)
@@ -530,9 +529,7 @@ namespace FBC.Core
                 param.Add("auth_type", "rerequest");
             }
 
-            string url = this.CombineFunctionAndParams(string.Format("{0}oauth", FacebookDialogUrl), string.Empty, param);
-
-            return url;
+            return this.CombineFunctionAndParams(string.Format("{0}oauth", FacebookDialogUrl), string.Empty, param);
         }
 
         /// <summary>
@@ -546,9 +543,7 @@ namespace FBC.Core
             {
                 s += string.Format("{0}={1}&", i.Key, Uri.EscapeDataString(Convert.ToString(i.Value)));
             }
-            s = s.TrimEnd('&');
-
-            return s;
+            return s.TrimEnd('&');
         }
 
         [Obsolete("User UrlQueryToDictionary function instead of this")]
@@ -586,10 +581,7 @@ namespace FBC.Core
             string urlStr = string.Format("{0}{1}?{2}", apiUrl, function, BuildParams(parametres));
             // The Uri round trip escapes characters not allowed in a URL, such as a space becoming
             // %20. Text that is not a valid absolute URI throws UriFormatException.
-            Uri url = new Uri(urlStr);
-            urlStr = url.AbsoluteUri;
-
-            return urlStr;
+            return new Uri(urlStr).AbsoluteUri;
         }
         #endregion
 
@@ -915,8 +907,6 @@ namespace FBC.Core
             // when a link or picture is given.
             if (string.IsNullOrEmpty(message) && string.IsNullOrEmpty(link) && string.IsNullOrEmpty(pictureLink))
             {
-                FBCrossResult r = new FBCrossResult();
-
                 string actionStr = actionManager.PushAction(callAction);
                 this.CallResponseComplete(FBCrossResult.RequestCompleteStatus.Error, "All Params can not NULL", actionStr);
                 return;
