@@ -354,10 +354,10 @@ namespace FBC.Core
 
         internal void CallDialogResponseComplete(int resultTypeInt, string result, string callBackKey)
         {
-            // Error markers anywhere in the text force status 0, whatever status was reported.
+            // Error markers anywhere in the text force status Error, whatever status was reported.
             if (result.Contains("error_code") || result.Contains("error_msg"))
             {
-                resultTypeInt = 0;
+                resultTypeInt = (int)FBCrossResult.RequestCompleteStatus.Error;
             }
 
             Dictionary<string, string> resultDic = UrlQueryToDictionary(result);
@@ -379,9 +379,9 @@ namespace FBC.Core
 
         internal void CallResponseLoginComplete(int resultTypeInt, string result, string callBackKey)
         {
-            // Only status 1 with no error markers counts as a login. Anything else clears the
-            // stored session.
-            if (!result.Contains("error_code") && !result.Contains("error_msg") && resultTypeInt == 1)
+            // Only status Success with no error markers counts as a login. Anything else clears
+            // the stored session.
+            if (!result.Contains("error_code") && !result.Contains("error_msg") && resultTypeInt == (int)FBCrossResult.RequestCompleteStatus.Success)
             {
                 Dictionary<string, string> parsedQuery = UrlQueryToDictionary(result);
 

@@ -45,8 +45,8 @@ namespace FBC.Core
             string[] r = result.Split(new char[] { '|' }, 3);
             if (r.Length != 3)
             {
-                // Status 0 makes the login handler clear the stored session.
-                FBCross.CurrentInstance.CallResponseLoginComplete(0, "Call Back Function Error", string.Empty);
+                // Status Error makes the login handler clear the stored session.
+                FBCross.CurrentInstance.CallResponseLoginComplete((int)FBCrossResult.RequestCompleteStatus.Error, "Call Back Function Error", string.Empty);
                 return;
             }
 
@@ -58,7 +58,7 @@ namespace FBC.Core
             string[] r = result.Split(new char[] { '|' }, 3);
             if (r.Length != 3)
             {
-                FBCross.CurrentInstance.CallDialogResponseComplete(0, "Call Back Function Error", string.Empty);
+                FBCross.CurrentInstance.CallDialogResponseComplete((int)FBCrossResult.RequestCompleteStatus.Error, "Call Back Function Error", string.Empty);
                 return;
             }
 
