@@ -57,7 +57,7 @@ namespace FBC.Core
 
         public static bool IsInit
         {
-            get { return !(instance == null); }
+            get { return instance != null; }
         }
 
         /// <summary>
@@ -372,9 +372,9 @@ namespace FBC.Core
             CallResponseComplete(resultTypeInt, string.IsNullOrEmpty(resultJson) ? result : resultJson, callBackKey);
         }
 
-        internal void CallResponseComplete(FBCrossResult.RequestCompleteStatus resultType, string result, string callBack)
+        internal void CallResponseComplete(FBCrossResult.RequestCompleteStatus resultType, string result, string callBackKey)
         {
-            this.CallResponseComplete((int)resultType, result, callBack);
+            this.CallResponseComplete((int)resultType, result, callBackKey);
         }
 
         internal void CallResponseLoginComplete(int resultTypeInt, string result, string callBackKey)
